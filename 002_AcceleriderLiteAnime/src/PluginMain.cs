@@ -1,4 +1,5 @@
 using AcceleriderLite.Anime.Forms;
+using AcceleriderLite.Forms;
 using AcceleriderLite.Models.Config;
 using AcceleriderLite.Plugin;
 using System.Windows.Forms;
