@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Windows.Forms;
 using AcceleriderLite.Forms;
+using AcceleriderLite.Models;
 using AcceleriderLite.Models.Config;
 using LiteDB;
 
@@ -20,6 +21,8 @@ namespace AcceleriderLite
             var account = LoginForm.SignIn();
             if (account == null) return;
             Application.Run(new MainForm(account));
+            DownloadTaskManager.Manager.StopAndSave();
+            UploadTaskManager.Manager.StopAndSave();
             Database.Dispose();
         }
     }

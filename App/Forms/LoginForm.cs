@@ -16,7 +16,7 @@ namespace AcceleriderLite.Forms
     {
         private readonly TextBox _user = new TextBox { Width = 200 };
         private readonly TextBox _password = new TextBox { Width = 200, PasswordChar = '*' };
-        private readonly LinkLabel _link = new LinkLabel { AutoSize = true };
+        private readonly TextBox _link = new TextBox { Width = 260, ReadOnly = true };
         private readonly Label _message = new Label { AutoSize = true, ForeColor = Color.Red };
         private readonly Timer _poll = new Timer { Interval = 2000 };
 
@@ -38,7 +38,6 @@ namespace AcceleriderLite.Forms
             AcceptButton = login;
             login.Click += async (s, e) => await LoginAsync(_user.Text, _password.Text);
             web.Click += async (s, e) => await WebLoginAsync();
-            _link.LinkClicked += (s, e) => OpenBrowser(_link.Text);
             _poll.Tick += async (s, e) => await CheckDestinationAsync();
         }
 

@@ -203,7 +203,7 @@ namespace AcceleriderLite.Forms
         private async void RefreshOffline()
         {
             Fill(_offline, (await CurrentAccount.GetOfflineTaskListAsync())
-                .Select(t => new[] { t.TaskName, t.ErrorMessage ?? t.Status.ToString(), t.Progress + "%" }));
+                .Select(t => new[] { t.TaskName, $"{t.Status} {t.ErrorMessage}", t.Progress + "%" }));
         }
 
         private void RefreshTasks()

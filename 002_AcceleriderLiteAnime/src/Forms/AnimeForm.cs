@@ -32,10 +32,10 @@ namespace AcceleriderLite.Anime.Forms
             var left = new SplitContainer { Dock = DockStyle.Fill, Orientation = Orientation.Horizontal };
             left.Panel1.Controls.Add(_timeline);
             left.Panel2.Controls.AddRange(new Control[] { _results, bar });
-            var split = new SplitContainer { Dock = DockStyle.Fill, SplitterDistance = 300 };
+            var split = new SplitContainer { Dock = DockStyle.Fill, Width = 900, SplitterDistance = 360, FixedPanel = FixedPanel.Panel1 };
             split.Panel1.Controls.Add(left);
-            split.Panel2.Controls.AddRange(new Control[] { _episodes, _details, _cover, offline, _message });
-            Controls.Add(split);
+            split.Panel2.Controls.AddRange(new Control[] { _episodes, _details, _cover, offline });
+            Controls.AddRange(new Control[] { split, _message });
             search.Click += async (s, e) => await SearchAsync(_keyword.Text);
             _timeline.AfterSelect += (s, e) => ShowSeason(e.Node.Tag as IAnimeInfo);
             _results.SelectedIndexChanged += (s, e) => ShowSeason(_results.SelectedItem as IAnimeInfo);
@@ -102,6 +102,7 @@ namespace AcceleriderLite.Anime.Forms
         private void ShowSeason(SeasonInfo season, string coverUrl)
         {
             Season = season;
+            _message.Text = "";
             _details.Text = $"{season.Title}\n原名: {season.OriginalTitle}\n类型: {string.Join(" / ", season.Styles)}\n" +
                             $"{(season.Finished ? "已完结" : "连载中")}  {season.CurrentEpisode} / {season.EpisodeCount} 话\n{season.Evaluate}";
             _cover.LoadAsync(coverUrl ?? season.Cover);
