@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using System.Threading.Tasks;
 using AcceleriderLite.HashTool;
 using AcceleriderLite.Models;
@@ -59,16 +60,16 @@ public class UploadTests
     [Fact]
     public async Task APausedUploadResumesAfterARestart()
     {
-        var path = NewFile("resumed.bin", 13 * 1024 * 1024);
+        var path = NewFile("resumed.bin", 10 * ETag.BlockSize);
         DefaultConfig.UploadThreads = 1;
         Manager.CreateTask(_server.Account.Identity, "/", path);
-        StubServer.WaitFor(() => Manager.TaskList[0].Engine.Info.Blocks.Any(b => b.Ctx != null), 120);
+        Assert.True(SpinWait.SpinUntil(() => Manager.TaskList[0].Engine.Info.Blocks.Any(b => b.Ctx != null), 120000));
         Manager.StopAndSaveAtId(0);
         Assert.Contains("\"Ctx\":\"", File.ReadAllText(path + ".uploading"));
         Manager.ReloadTasks(_server.Account.Identity);
         Manager.StartTaskAtId(0);
         WaitStatus(0, UploadTaskStatusEnum.Completed);
-        await AssertListed("/", "resumed.bin", 13 * 1024 * 1024);
+        await AssertListed("/", "resumed.bin", 10 * ETag.BlockSize);
     }
 
     [Fact]
