@@ -16,7 +16,7 @@ namespace AcceleriderLite.Forms
     {
         private readonly TextBox _user = new TextBox { Width = 200 };
         private readonly TextBox _password = new TextBox { Width = 200, PasswordChar = '*' };
-        private readonly TextBox _link = new TextBox { Width = 260, ReadOnly = true };
+        private readonly TextBox _link = new TextBox { Width = 240, ReadOnly = true };
         private readonly Label _message = new Label { AutoSize = true, ForeColor = Color.Red };
         private readonly Timer _poll = new Timer { Interval = 2000 };
 
