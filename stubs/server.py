@@ -113,7 +113,7 @@ class H(BaseHTTPRequestHandler):
     f = {"/pgc/app/timeline": self.timeline, "/pgc/view/app/season": self.season, "/x/v2/search/type": self.search}.get(p)
     if not f: return self.send(404, {"error": "not found"})
     head, sep, x = s.query.rpartition("&sign=")
-    if not sep or md5(up.unquote(head) + "YOUR_APP_SECRET") != x.lower():
+    if not sep or md5(head + "YOUR_APP_SECRET") != x.lower():
       return self.send(200, {"code": -3, "message": "API校验密匙错误"})
     try: self.send(200, f(q, self.headers["Host"]))
     except ValueError: self.send(200, {"code": -400, "message": "请求错误"})

@@ -36,6 +36,8 @@ public class AnimeTests
         var items = form.Results.Cast<SearchItem>().ToList();
         Assert.Equal(24, items.Count);
         Assert.All(items, v => Assert.StartsWith("http://", v.CoverUrl));
+        await form.SearchAsync("测试&魔法");
+        Assert.Equal("测试&魔法", form.Results.Cast<SearchItem>().Single().AnimeTitle);
         await form.SearchAsync(" ");
         Assert.Equal("请输入关键字", form.Message);
     }

@@ -1,7 +1,10 @@
+using System;
 using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
+using System.Text;
+using System.Threading;
 using System.Threading.Tasks;
 using AcceleriderLite;
 using AcceleriderLite.Models;
@@ -36,6 +39,25 @@ public class DownloadTests
         Manager.CreateTask(url == null ? _server.Account.Identity : 0, remote, new DownloadTaskInfo { DownloadPath = local, DownloadUrl = url, Threads = 4 });
 
     private void WaitCompleted(int id) => StubServer.WaitFor(() => Manager.TaskList[id].Engine.Status == DownloadStatusEnum.Completed);
+
+    /// <summary>
+    /// A local HTTP server that hands each request to handle on its own thread.
+    /// </summary>
+    private static HttpListener Listen(Action<HttpListenerContext> handle)
+    {
+        var listener = new HttpListener();
+        listener.Prefixes.Add($"http://127.0.0.1:{new Random().Next(20000, 30000)}/");
+        listener.Start();
+        Task.Run(() =>
+        {
+            while (listener.IsListening)
+            {
+                var context = listener.GetContext();
+                Task.Run(() => handle(context));
+            }
+        });
+        return listener;
+    }
 
     [Fact]
     public async Task AFolderDownloadsThroughItsLocalTree()
@@ -74,6 +96,8 @@ public class DownloadTests
         Create("/readme.txt", Local("done.txt"));
         File.Delete(Local("done.txt.downloading"));
         File.Delete(Local("gone.txt.downloading"));
+        Create("/readme.txt", Local("broken.txt"));
+        File.WriteAllText(Local("broken.txt.downloading"), "{\"DownloadPath\":");
         Manager.ReloadTasks(_server.Account.Identity);
         Manager.AutoManager = true;
         Assert.Equal(new[] { "unfinished.bin", "link.bin", "done.txt" }, Manager.TaskList.Values.Select(v => Path.GetFileName(v.FilePath)));
@@ -90,6 +114,28 @@ public class DownloadTests
         WaitCompleted(0);
         using (var client = new HttpClient())
             Assert.Equal(await client.GetByteArrayAsync(_server.Url + "/media/1001.mp4"), File.ReadAllBytes(Local("episode.mp4")));
+    }
+
+    [Fact]
+    public async Task AnOwnTaskIsPickedOnceWhileItsAddressIsFetched()
+    {
+        var address = Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(new { downloadAddress = await _server.Account.GetDownloadAddressByPathAsync("/readme.txt") }));
+        var requests = 0;
+        var api = Listen(context =>
+        {
+            Interlocked.Increment(ref requests);
+            Thread.Sleep(2500);
+            context.Response.OutputStream.Write(address, 0, address.Length);
+            context.Response.Close();
+        });
+        DefaultConfig.ApiServer = api.Prefixes.Single();
+        Create("/readme.txt", Local("slow.txt"));
+        WaitCompleted(0);
+        api.Stop();
+        Create("/readme.txt", Local("unreachable.txt"));
+        StubServer.WaitFor(() => Manager.TaskList[1].Engine.Status == DownloadStatusEnum.Failed, 10);
+        DefaultConfig.ApiServer = _server.Url;
+        Assert.Equal(1, requests);
     }
 
     [Fact]
@@ -110,26 +156,19 @@ public class DownloadTests
     [Fact]
     public void ARangeThatBreaksOffIsRetriedAndOneThatAlwaysBreaksFails()
     {
-        var listener = new HttpListener();
-        var prefix = $"http://127.0.0.1:{new System.Random().Next(20000, 30000)}/";
-        listener.Prefixes.Add(prefix);
-        listener.Start();
         var data = Enumerable.Range(0, 100000).Select(i => (byte)i).ToArray();
         var requests = 0;
-        Task.Run(() =>
+        var listener = Listen(context =>
         {
-            while (listener.IsListening)
-            {
-                var context = listener.GetContext();
-                var from = int.Parse(context.Request.Headers["Range"].Split('=', '-')[1]);
-                context.Response.StatusCode = 206;
-                context.Response.AddHeader("Content-Range", $"bytes {from}-{data.Length - 1}/{data.Length}");
-                context.Response.ContentLength64 = data.Length - from;
-                var broken = ++requests == 1 || context.Request.Url.AbsolutePath == "/always";
-                context.Response.OutputStream.Write(data, from, broken ? 1000 : data.Length - from);
-                if (broken) context.Response.Abort(); else context.Response.Close();
-            }
+            var from = int.Parse(context.Request.Headers["Range"].Split('=', '-')[1]);
+            context.Response.StatusCode = 206;
+            context.Response.AddHeader("Content-Range", $"bytes {from}-{data.Length - 1}/{data.Length}");
+            context.Response.ContentLength64 = data.Length - from;
+            var broken = ++requests == 1 || context.Request.Url.AbsolutePath == "/always";
+            context.Response.OutputStream.Write(data, from, broken ? 1000 : data.Length - from);
+            if (broken) context.Response.Abort(); else context.Response.Close();
         });
+        var prefix = listener.Prefixes.Single();
         var info = new DownloadTaskInfo { DownloadUrl = prefix + "once", DownloadPath = Path.Combine(_server.Folder, "once.bin"), ContentLength = data.Length, Threads = 1 };
         var engine = HttpDownloader.GetTaskByInfo(info);
         engine.StartDownload();

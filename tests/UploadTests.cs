@@ -60,11 +60,15 @@ public class UploadTests
     [Fact]
     public async Task APausedUploadResumesAfterARestart()
     {
+        var broken = NewFile("broken.bin", 10);
+        Manager.CreateTask(_server.Account.Identity, "/", broken);
+        WaitStatus(0, UploadTaskStatusEnum.Completed);
+        File.WriteAllText(broken + ".uploading", "{\"FilePath\":");
         var path = NewFile("resumed.bin", 10 * ETag.BlockSize);
         DefaultConfig.UploadThreads = 1;
         Manager.CreateTask(_server.Account.Identity, "/", path);
-        Assert.True(SpinWait.SpinUntil(() => Manager.TaskList[0].Engine.Info.Blocks.Any(b => b.Ctx != null), 120000));
-        Manager.StopAndSaveAtId(0);
+        Assert.True(SpinWait.SpinUntil(() => Manager.TaskList[1].Engine.Info.Blocks.Any(b => b.Ctx != null), 120000));
+        Manager.StopAndSaveAtId(1);
         Assert.Contains("\"Ctx\":\"", File.ReadAllText(path + ".uploading"));
         Manager.ReloadTasks(_server.Account.Identity);
         Manager.StartTaskAtId(0);

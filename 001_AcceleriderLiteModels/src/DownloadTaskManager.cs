@@ -1,7 +1,9 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Threading.Tasks;
 using AcceleriderLite.Forms;
 using AcceleriderLite.Network.DownloadEngine;
 using LiteDB;
@@ -21,6 +23,12 @@ namespace AcceleriderLite.Models
 
         public bool AutoManager { get; set; } = true;
 
+        /// <summary>
+        /// Own tasks whose address request has not returned yet; they hold a parallel slot and are
+        /// not picked again.
+        /// </summary>
+        private readonly ConcurrentDictionary<DownloadTaskItem, bool> _starting = new ConcurrentDictionary<DownloadTaskItem, bool>();
+
         private DownloadTaskManager()
         {
             GlobalTimer.Actions.Add(() =>
@@ -31,8 +39,8 @@ namespace AcceleriderLite.Models
                 var list = TaskList.Values.ToArray();
                 // At most DownloadParallelTasks run at once; one more is started per tick, so e.g.
                 // a limit of 3 fills over three ticks.
-                if (list.Count(v => v.Engine.Status == DownloadStatusEnum.Downloading) >= Config.DefaultConfig.DownloadParallelTasks) return;
-                DownloadTaskItem task = list.FirstOrDefault(v => v.Engine.Status == DownloadStatusEnum.Waiting);
+                if (list.Count(v => v.Engine.Status == DownloadStatusEnum.Downloading) + _starting.Count >= Config.DefaultConfig.DownloadParallelTasks) return;
+                DownloadTaskItem task = list.FirstOrDefault(v => v.Engine.Status == DownloadStatusEnum.Waiting && !_starting.ContainsKey(v));
                 if (task == null) return;
                 // Author 0 marks a task with a fixed link; it starts only if a URL is stored,
                 // since no account can fetch one for it.
@@ -53,13 +61,15 @@ namespace AcceleriderLite.Models
 
                 async void Async()
                 {
-                    // The task stays Waiting until this await returns, so a later tick can pick
-                    // the same task again.
-                    var url = await MainForm.CurrentAccount.GetDownloadAddressByPathAsync(task.AuthorPath);
+                    // The task stays Waiting until this await returns, so it is marked as starting
+                    // until it has left Waiting.
+                    _starting[task] = true;
+                    var url = await GetDownloadAddressAsync(task);
                     if (string.IsNullOrEmpty(url))
                     {
                         LogHelper.Error($"Task {task.FilePath} download address is empty or null. failed.");
                         task.Engine.Status = DownloadStatusEnum.Failed;
+                        _starting.TryRemove(task, out _);
                         return;
                     }
 
@@ -70,6 +80,7 @@ namespace AcceleriderLite.Models
                     // LastUpdate starts the five-minute clock used by the refresh callback below.
                     task.LastUpdate = DateTime.Now;
                     task.Engine.StartDownload();
+                    _starting.TryRemove(task, out _);
                 }
             });
             GlobalTimer.Actions.Add(async () =>
@@ -81,13 +92,30 @@ namespace AcceleriderLite.Models
                     // Refresh only links older than five minutes; an empty answer leaves the old
                     // URL and time, so it is retried next tick.
                     if (DateTime.Now - pair.Value.LastUpdate <= TimeSpan.FromMinutes(5)) continue;
-                    var url = await MainForm.CurrentAccount.GetDownloadAddressByPathAsync(pair.Value.AuthorPath);
+                    var url = await GetDownloadAddressAsync(pair.Value);
                     if (string.IsNullOrEmpty(url)) continue;
                     LogHelper.Info("Refresh task " + pair.Value.FilePath + " download address.");
                     pair.Value.Engine.Info.DownloadUrl = url;
                     pair.Value.LastUpdate = DateTime.Now;
                 }
             });
+        }
+
+        /// <summary>
+        /// The current account's address for the task; null when the request fails, so a network
+        /// error is handled like an empty answer instead of escaping the timer callback.
+        /// </summary>
+        private static async Task<string> GetDownloadAddressAsync(DownloadTaskItem task)
+        {
+            try
+            {
+                return await MainForm.CurrentAccount.GetDownloadAddressByPathAsync(task.AuthorPath);
+            }
+            catch (Exception ex)
+            {
+                LogHelper.Error("Task " + task.FilePath + " download address request failed.", ex);
+                return null;
+            }
         }
 
         /// <summary>
@@ -149,7 +177,7 @@ namespace AcceleriderLite.Models
                 {
                     LogHelper.Error("Error to load task " + v.FilePath, ex);
                 }
-                catch (JsonReaderException exs)
+                catch (JsonException exs)
                 {
                     LogHelper.Error("Error to load task " + v.FilePath, exs);
                 }

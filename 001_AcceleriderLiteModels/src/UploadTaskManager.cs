@@ -141,6 +141,10 @@ namespace AcceleriderLite.Models
                 {
                     LogHelper.Error("Error to load task", ex);
                 }
+                catch (JsonException exs)
+                {
+                    LogHelper.Error("Error to load task", exs);
+                }
             }
 
             LogHelper.Info($"{TaskList.Count} upload tasks loaded.");

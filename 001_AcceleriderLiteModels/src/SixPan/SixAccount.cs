@@ -217,7 +217,7 @@ namespace AcceleriderLite.Models.SixPan
                     paths = path
                 });
             var json = JToken.Parse(jsonString);
-            return true;
+            return json["success"] == null;
         }
 
         /// <summary>

@@ -96,9 +96,9 @@ namespace AcceleriderLite.Anime.Models
             objDict.Add("build", 5410000);
             objDict.Add("ts", DateTime.Now.ToTimestamp());
 
-            // Keys are sorted so the signed string has a fixed order; values are joined without
-            // URL encoding, so the same text is both signed and sent.
-            var requestString = string.Join("&", objDict.OrderBy(v => v.Key).Select(v => v.Key + "=" + v.Value.ToString()));
+            // Keys are sorted so the signed string has a fixed order; values are URL-encoded, and
+            // the same text is both signed and sent.
+            var requestString = string.Join("&", objDict.OrderBy(v => v.Key).Select(v => v.Key + "=" + Uri.EscapeDataString(v.Value.ToString())));
 
             // The signature is the MD5 of the sorted query with appSecret appended, e.g. "a=1&b=2"
             // plus the secret.
