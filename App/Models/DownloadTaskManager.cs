@@ -55,11 +55,11 @@ namespace AcceleriderLite.Models
                 else
                 {
                     // Own tasks get a fresh address first, because a stored link may have expired.
-                    Async();
+                    StartWithFreshAddress();
                 }
                 return;
 
-                async void Async()
+                async void StartWithFreshAddress()
                 {
                     // The task stays Waiting until this await returns, so it is marked as starting
                     // until it has left Waiting.
@@ -162,14 +162,14 @@ namespace AcceleriderLite.Models
 
                 try
                 {
-                    DownloadTaskInfo task =
+                    DownloadTaskInfo info =
                         JsonConvert.DeserializeObject<DownloadTaskInfo>(File.ReadAllText(v.FilePath + ".downloading"));
 
                     // Two records pointing at the same target path would write one file, so only
                     // the first is loaded.
-                    if (TaskList.All(c => c.Value.Engine.Info.DownloadPath != task.DownloadPath))
+                    if (TaskList.All(c => c.Value.Engine.Info.DownloadPath != info.DownloadPath))
                     {
-                        v.Engine = HttpDownloader.GetTaskByInfo(task);
+                        v.Engine = HttpDownloader.GetTaskByInfo(info);
                         TaskList.Add(TaskList.Count, v);
                     }
                 }
@@ -185,9 +185,9 @@ namespace AcceleriderLite.Models
 
             // Subscribed after the loop so every loaded engine, placeholders included, gets the
             // handler once.
-            foreach (var pair in TaskList.Values)
+            foreach (var item in TaskList.Values)
             {
-                pair.Engine.DownloadStatusChangedEvent += Task_DownloadStatusChangedEvent;
+                item.Engine.DownloadStatusChangedEvent += Task_DownloadStatusChangedEvent;
             }
 
             LogHelper.Info($"{TaskList.Count} download tasks loaded.");

@@ -126,13 +126,13 @@ namespace AcceleriderLite.Models
 
                 try
                 {
-                    UploadTaskInfo task =
+                    UploadTaskInfo info =
                         JsonConvert.DeserializeObject<UploadTaskInfo>(File.ReadAllText(v.FilePath + ".uploading"));
                     // Only one task per source path is loaded so two entries never upload the same
                     // file.
-                    if (TaskList.All(c => c.Value.Engine.Info.FilePath != task.FilePath))
+                    if (TaskList.All(c => c.Value.Engine.Info.FilePath != info.FilePath))
                     {
-                        v.Engine = new SixUploader() { Info = task };
+                        v.Engine = new SixUploader() { Info = info };
                         v.Engine.UploadStatusChangedEvent += UploadStatusChangedEvent;
                         TaskList.Add(TaskList.Count, v);
                     }
