@@ -65,8 +65,7 @@ namespace AcceleriderLite.Models.SixPan
             }
             // This account is built with a null AccessToken; only the cookie-bearing client
             // carries the session.
-            var account = new SixAccount(client, null);
-            return account;
+            return new SixAccount(client, null);
         }
 
         public async static Task<string> CreateDestinationAsync()
@@ -233,8 +232,7 @@ namespace AcceleriderLite.Models.SixPan
 
         public async Task CreateDirectoryAsync(string path)
         {
-            var jsonString =
-                await Client.PostJsonAsStringAsync("https://api.6pan.cn/v3/file", new
+            await Client.PostJsonAsStringAsync("https://api.6pan.cn/v3/file", new
                 {
                     path
                 });
