@@ -8,7 +8,7 @@ import urllib.parse as up, urllib.request
 from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
 
 SEED = json.load(open(os.path.join(os.path.dirname(__file__), "seed.json"), encoding="utf-8"))
-TMP, BLK, MEDIA, PORT, L = tempfile.mkdtemp(prefix="stub6pan_"), 4194304, 204800, 8600, threading.RLock()
+TMP, BLOCK, MEDIA, PORT, LOCK = tempfile.mkdtemp(prefix="stub6pan_"), 4194304, 204800, 8600, threading.RLock()
 USERS = {u["name"]: dict(u, used=0) for u in SEED["users"]}
 SEAS = {s["id"]: s for s in SEED["seasons"]}
 DRIVE = {n: {} for n in USERS}
@@ -22,8 +22,8 @@ parent = lambda p: p.rsplit("/", 1)[0] or "/"
 sha = lambda b: hashlib.sha1(b).digest()
 
 def etag(b):
-  if len(b) <= BLK: return base64.urlsafe_b64encode(b"\x16" + sha(b)).decode()
-  return base64.urlsafe_b64encode(b"\x96" + sha(b"".join(sha(b[i:i + BLK]) for i in range(0, len(b), BLK)))).decode()
+  if len(b) <= BLOCK: return base64.urlsafe_b64encode(b"\x16" + sha(b)).decode()
+  return base64.urlsafe_b64encode(b"\x96" + sha(b"".join(sha(b[i:i + BLOCK]) for i in range(0, len(b), BLOCK)))).decode()
 
 def store(data):
   with open(os.path.join(TMP, h := etag(data)), "wb") as f: f.write(data)
@@ -74,16 +74,16 @@ def run(u, t):
         t.update(downloadSize=len(buf), progress=min(99, len(buf) * 100 // total) if total else 0)
         time.sleep(0.25)
     h, n = store(bytes(buf))
-    with L:
+    with LOCK:
       if not putfile(u, t["accessPath"], h, n): raise OSError
     t.update(status=100, progress=100, size=n, downloadSize=n)
   except Exception:
     t.update(status=-10, errorCode=1, errorMessage="无法连接到资源")
 
-sl = lambda b, q: b[int(q.get("start") or 0):][:int(q.get("limit") or 1 << 30)]
+page = lambda b, q: b[int(q.get("start") or 0):][:int(q.get("limit") or 1 << 30)]
 user = lambda n, ok: next((U for U in USERS.values() if n in (U["name"], U["phone"]) and ok(U["password"])), None)
 
-class H(BaseHTTPRequestHandler):
+class Handler(BaseHTTPRequestHandler):
   protocol_version = "HTTP/1.1"
 
   def send(self, code, body, ctype="application/json; charset=utf-8", hd=()):
@@ -105,7 +105,7 @@ class H(BaseHTTPRequestHandler):
     p, q = s.path, {k: v[0] for k, v in up.parse_qs(s.query).items()}
     if p == "/authorize": return self.authorize(q.get("destination", ""), None)
     if p[:4] == "/dl/":
-      with L: n = INDEX.get(p[4:])
+      with LOCK: n = INDEX.get(p[4:])
       if not n or n["directory"]: return self.send(404, {"error": "not found"})
       with open(os.path.join(TMP, n["hash"]), "rb") as f: return self.ranged(f.read())
     if m := re.fullmatch(r"/media/(\d+)\.mp4", p): return self.ranged(random.Random(int(m[1])).randbytes(MEDIA), "video/mp4")
@@ -151,7 +151,7 @@ class H(BaseHTTPRequestHandler):
     if raw is not None:
       f = {k: v[0] for k, v in up.parse_qs(raw.decode("utf-8", "replace")).items()}
       if U := user(f.get("username"), lambda p: p == f.get("password")):
-        with L: TOKENS[dest.setdefault("token", secrets.token_hex(20))] = U["name"]
+        with LOCK: TOKENS[dest.setdefault("token", secrets.token_hex(20))] = U["name"]
         return self.html("授权成功，请返回客户端")
       msg = "用户名或密码错误"
     self.html(f'{msg}<form method="post" action="/authorize?destination={up.quote(d)}">用户名 <input name="username"> '
@@ -170,7 +170,7 @@ class H(BaseHTTPRequestHandler):
     c, self.hd = re.search(r"\bsid=(\w+)", self.headers.get("Cookie", "")), []
     try: b = json.loads(raw or b"{}")
     except ValueError: b = None
-    with L:
+    with LOCK:
       u = TOKENS.get(self.headers.get("Authorization", "")) or c and SESS.get(c[1])
       try: r = "请求格式错误" if not isinstance(b, dict) else f(b, u) if u or f.__name__[0] == "o" else "请先登录"
       except (TypeError, ValueError, AttributeError): r = "参数错误"
@@ -201,7 +201,7 @@ class H(BaseHTTPRequestHandler):
     fp, d = norm(b.get("folderPath")), DRIVE[u]
     if not d.get(fp, {}).get("directory"): return "文件夹不存在"
     kids = sorted((n for k, n in d.items() if k != "/" and parent(k) == fp), key=lambda n: (not n["directory"], n["name"]))
-    return {"parent": d[fp], "dataList": sl(kids, b)}
+    return {"parent": d[fp], "dataList": page(kids, b)}
 
   def a_file_download(self, b, u):
     n = DRIVE[u].get(norm(b.get("path")))
@@ -237,7 +237,7 @@ class H(BaseHTTPRequestHandler):
       threading.Thread(target=run, args=(u, t), daemon=True).start()
     return {"successCount": len(TASKS) - c}
 
-  def a_offline_list(self, b, u): return {"dataList": sl([t for o, t in reversed(TASKS) if o == u], b)}
+  def a_offline_list(self, b, u): return {"dataList": page([t for o, t in reversed(TASKS) if o == u], b)}
 
   def a_file_uploadToken(self, b, u):
     path, name, h = norm(b.get("path")), str(b.get("name") or ""), b.get("hash")
@@ -256,14 +256,14 @@ class H(BaseHTTPRequestHandler):
       return self.send(200, {"ctx": c})
     data = b"".join(BLOCKS.get(c, b"?") for c in raw.decode("ascii", "replace").strip().split(",") if c)
     e = "size mismatch" if len(data) != size else "etag mismatch" if etag(data) != tok[3] else None
-    with L: e = e or (not putfile(tok[0], tok[1] + "/" + tok[2], *store(data)) and "invalid path")
+    with LOCK: e = e or (not putfile(tok[0], tok[1] + "/" + tok[2], *store(data)) and "invalid path")
     self.send(400, {"error": e}) if e else self.send(200, {"hash": tok[3], "name": tok[2], "size": size})
 
 if __name__ == "__main__":
   ap = argparse.ArgumentParser()
   ap.add_argument("--port", type=int, default=8600)
   PORT = ap.parse_args().port
-  srv = ThreadingHTTPServer(("127.0.0.1", PORT), H)
+  srv = ThreadingHTTPServer(("127.0.0.1", PORT), Handler)
   srv.daemon_threads = True
   print(f"listening on {PORT}", flush=True)
   srv.serve_forever()
